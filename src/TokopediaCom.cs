@@ -8,7 +8,6 @@ namespace ChatTokopediaCom;
 
 public partial class TokopediaCom
 {
-    public Account Account;
     public TokopediaOutbox Outbox;
     /// <summary>
     /// Static, so every TokopediaCom instance shares this one socket and user id.
