@@ -16,8 +16,9 @@ namespace ChatTokopediaCom
             {
                 Step = 1;
                 Session.Cookie = Account.Cookie;
+                var chatHost = new Uri(ChatHttpUrl());
                 foreach (string cookie in (Account.Cookie ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                    Cookie.SetCookies(new Uri(ChatHttpUrl()), cookie);
+                    Cookie.SetCookies(chatHost, cookie);
 
                 Step = 2;
                 var user = (await GetChatJsonAsync("/session")).ToObject<TokopediaSessionUser>();

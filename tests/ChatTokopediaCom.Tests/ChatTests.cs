@@ -61,7 +61,8 @@ namespace ChatTokopediaCom.Tests
             var product = Fx.Inbox(m => m.CvrId == "6033");
             Assert.Equal(11, product.Detail.BodyType);
             Assert.Equal(product.Detail.Body, product.Data.BodyHtml);
-            Assert.Equal(("77", "Kaos", "3"), ((string)JObject.Parse(product.Detail.Body)["Id"], (string)JObject.Parse(product.Detail.Body)["Name"], (string)JObject.Parse(product.Detail.Body)["Stock"]));
+            var produk = JObject.Parse(product.Detail.Body);
+            Assert.Equal(("77", "Kaos", "3"), ((string)produk["Id"], (string)produk["Name"], (string)produk["Stock"]));
 
             var order = Fx.Inbox(m => m.CvrId == "6034");
             Assert.Equal(14, order.Detail.BodyType);
