@@ -102,8 +102,8 @@ namespace ChatTokopediaCom
 
                                 const string chatHost = "chat.tokopedia.com";
                                 // The image is fetched only for an absolute http or https URL on
-                                // the chat host. Any other URL is kept as the raw string, and tipe
-                                // still becomes "gambar".
+                                // the chat host. Any other URL is kept as it is, in the same
+                                // Filename JSON as image_url, and tipe still becomes "gambar".
                                 if (Uri.TryCreate(image_url_secure, UriKind.Absolute, out Uri imageUri)
                                     && (imageUri.Scheme == Uri.UriSchemeHttps || imageUri.Scheme == Uri.UriSchemeHttp)
                                     && string.Equals(imageUri.Host, chatHost, StringComparison.OrdinalIgnoreCase))
@@ -141,6 +141,14 @@ namespace ChatTokopediaCom
                                             }
                                         }
                                     }
+                                }
+                                else
+                                {
+                                    var ImgContact = new Dictionary<string, dynamic>();
+                                    ImgContact.Add("Filename", image_url_secure);
+                                    ImgContact.Add("OriginalName", "");
+                                    ImgContact.Add("FileSize", "");
+                                    image_url_secure = JsonConvert.SerializeObject(ImgContact);
                                 }
 
                                 tipe = "gambar";

@@ -19,8 +19,8 @@ namespace ChatTokopediaCom
     {
         /// <summary>
         /// Builds an inbound-chat "Contact" message for the inbox queue and publishes it. cvrId
-        /// must hold "conversation|alias"; with no '|' the index throws and the outer catch logs
-        /// it, so nothing is published.
+        /// must hold "conversation|alias"; with no '|' the index throws and is logged, and nothing
+        /// is published.
         /// </summary>
         public async Task RabbitContact(string from, string to, string cvrId, string message, Account account, string partnerName, string ContactImg, string tipePesan)
         {
@@ -43,6 +43,7 @@ namespace ChatTokopediaCom
                 var Contact = new CampaignContact();
 
                 string idReply = "";
+                var LolosTryCatch = true;
 
                 try
                 {
@@ -140,6 +141,7 @@ namespace ChatTokopediaCom
                 }
                 catch (Exception ex)
                 {
+                    LolosTryCatch = false;
                     Console.WriteLine($"RabbitContact step {Step} : {ex.Message}");
                     Logger.Error($"RabbitContact step {Step} : {ex.Message}");
                 }
@@ -151,7 +153,7 @@ namespace ChatTokopediaCom
                 if (Bot != null && account.BotActive == 1)
                 {
                     var type = Detail.BodyType;
-                    Inbox.AddMessage(cvrId, lstQueue.SenderName, Detail.Body != null || Detail.Body != "" ? Detail.Body : Data.Body, "text");
+                    Inbox.AddMessage(cvrId, lstQueue.SenderName, !String.IsNullOrEmpty(Detail.Body) ? Detail.Body : Data.Body, "text");
                 }
                 #endregion
 
@@ -159,7 +161,7 @@ namespace ChatTokopediaCom
                 // The whole RabbitMsg, including tenant secret, is serialized as JSON and sent
                 // through the default exchange, so the routing key is the queue name.
                 var fnlMsg = Newtonsoft.Json.JsonConvert.SerializeObject(lstQueue);
-                ChatM._channel.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Encoding.UTF8.GetBytes(fnlMsg));
+                if (LolosTryCatch) ChatM._channel.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Encoding.UTF8.GetBytes(fnlMsg));
                 #endregion
             }
             catch (Exception ex)
@@ -284,8 +286,8 @@ namespace ChatTokopediaCom
                 }
                 catch (Exception ex)
                 {
-                    // Unlike the other senders, a failure while building stops the publish here,
-                    // so a half-filled bot message is never queued.
+                    // A failure while building stops the publish, so a half-filled bot message is
+                    // never queued.
                     LolosTryCatch = false;
                     Logger.Error($"RabbitAccountCRM step {Step} : {ex.Message}");
                 }
@@ -321,6 +323,7 @@ namespace ChatTokopediaCom
                 var Detail = new CampaignResult();
                 var Contact = new CampaignContact();
                 string idReply = "";
+                var LolosTryCatch = true;
                 try
                 {
                     Step = 6;
@@ -406,19 +409,20 @@ namespace ChatTokopediaCom
                     lstQueue.Data = Data;
                     lstQueue.Detail = Detail;
                     // Created comes from the alias, e.g. 1700000000000000000 ns gives 2023-11-14
-                    // 22:13:20 UTC; a non-numeric alias throws, is logged, and the message is
-                    // still published with Created unset.
+                    // 22:13:20 UTC; a non-numeric alias throws, is logged, and the message is not
+                    // published.
                     lstQueue.Created = NanosecondsToDateTime(Int64.Parse(idAlias));
                     lstQueue.Contact = Contact;
                 }
                 catch (Exception ex)
                 {
+                    LolosTryCatch = false;
                     Logger.Error($"RabbitAccount step {Step} : {ex.Message}");
                 }
 
                 Step = 99;
                 var fnlMsg = Newtonsoft.Json.JsonConvert.SerializeObject(lstQueue);
-                ChatM._channel.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Encoding.UTF8.GetBytes(fnlMsg));
+                if (LolosTryCatch) ChatM._channel.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Encoding.UTF8.GetBytes(fnlMsg));
                 #endregion
             }
             catch (Exception ex)
@@ -439,8 +443,8 @@ namespace ChatTokopediaCom
 
 
                 Step = 1;
-                // This opens a new connection and replaces the shared ChatM connection and
-                // channel, so every later publish from this class uses the new channel.
+                // The shared ChatM connection and channel are opened again only when they are
+                // closed, so every later publish from this class uses the same channel.
                 var factory = new ConnectionFactory
                 {
                     HostName = ChatM.Cfg.Rabbit_HostName,
@@ -452,10 +456,12 @@ namespace ChatTokopediaCom
                 };
 
                 Step = 2;
-                ChatM._connection = factory.CreateConnection();
+                if (ChatM._connection == null || !ChatM._connection.IsOpen)
+                    ChatM._connection = factory.CreateConnection();
 
                 Step = 3;
-                ChatM._channel = ChatM._connection.CreateModel();
+                if (ChatM._channel == null || ChatM._channel.IsClosed)
+                    ChatM._channel = ChatM._connection.CreateModel();
 
                 Step = 4;
                 var argm = new Dictionary<string, object> { { "x-message-ttl", ChatM.RabbitExpired } };

@@ -48,6 +48,7 @@ namespace ChatTokopediaCom.Tests
             Fx.PostBuyer(6033, 3033, "", new { attachment = new { attributes = new { product_id = "77", product_profile = new { name = "Kaos", image_url = "k.png", url = "u", price = "Rp 50.000", remaining_stock = "3" } } } });
             var invoice = new { title = "INV", description = "1 barang", image_url = "i.png", total_amount = "Rp 1.250.000", code = "INV/1", href_url = "h", status = "Dikirim" };
             Fx.PostBuyer(6034, 3034, "", new { attachment = new { attributes = new { invoice_link = new { attributes = invoice } } } });
+            Fx.PostBuyer(6035, 3035, "", new { attachment = new { attributes = new { image_url_secure = "https://images.example/x.png" } } });
 
             var image = Fx.Inbox(m => m.CvrId == "6031");
             Assert.Equal(3, image.Detail.BodyType);
@@ -69,6 +70,9 @@ namespace ChatTokopediaCom.Tests
             var orderBody = JObject.Parse(order.Detail.Body);
             Assert.Equal(("INV/1", " 1250000", "Dikirim"), ((string)orderBody["id_pesanan"], (string)orderBody["total_harga"], (string)orderBody["status_order"]));
             Assert.Equal(order.Detail.Body, order.Data.BodyHtml);
+
+            var elsewhere = Fx.Inbox(m => m.CvrId == "6035");
+            Assert.Equal((3, "https://images.example/x.png"), (elsewhere.Detail.BodyType, (string)JObject.Parse(elsewhere.Detail.Body)["Filename"]));
         }
 
         [Fact]
@@ -118,6 +122,7 @@ namespace ChatTokopediaCom.Tests
         [Fact]
         public void QueuedMessage_LooksUpConversationByUserThenShop_OrReportsFailure()
         {
+            var connection = ChatM._connection;
             Fx.PostBuyer(6007, 3007, "Halo");
             Fx.PostBuyer(6017, 3017, "Halo", new { shop_id = 4017 });
             Fx.Inbox(m => m.CvrId == "6017");
@@ -132,6 +137,7 @@ namespace ChatTokopediaCom.Tests
             Assert.Equal(("Account", "Failed", "User Id or Shop Id not valid", "Tidak ada"), (failed.Cmd, failed.Source, failed.Detail.Subject, failed.Detail.Body));
             ChatFixture.Wait(() => Fx.Logged().Contains("Campaign 98 result 99 account 1: Failed - User Id or Shop Id not valid"), 10);
             Assert.Contains("Campaign 98 result 99 account 1: Failed - User Id or Shop Id not valid", Fx.Logged());
+            Assert.Same(connection, ChatM._connection);
         }
 
         [Fact]
@@ -211,7 +217,7 @@ namespace ChatTokopediaCom.Tests
             var account = Fx.Channel.Account;
             await Fx.Channel.RabbitAccount("1001", "3013", "6013|1700000000000000000", "{}", account, "00", "produk", 5, false);
             await Fx.Channel.RabbitAccount("1001", "3013", "6113|1700000000000000000", "s.png", account, "", "sticker", 5, false);
-            await Fx.Channel.RabbitAccount("1001", "3013", "6213|bukan-angka", "Teks", account, "9", "lain", 5, false);
+            await Fx.Channel.RabbitAccount("1001", "3013", "6213|1700000000000000000", "Teks", account, "9", "lain", 5, false);
 
             var product = Fx.Inbox(m => m.CvrId == "6013");
             Assert.Equal((11, null, "{}"), (product.Detail.BodyType, product.Detail.Note, product.Data.BodyHtml));
@@ -219,7 +225,20 @@ namespace ChatTokopediaCom.Tests
             var sticker = Fx.Inbox(m => m.CvrId == "6113");
             Assert.Equal((7, null, ""), (sticker.Detail.BodyType, sticker.Detail.Note, sticker.Data.BodyHtml));
             var other = Fx.Inbox(m => m.CvrId == "6213");
-            Assert.Equal((1, "9", default(DateTime)), (other.Detail.BodyType, other.Detail.Note, other.Created));
+            Assert.Equal((1, "9"), (other.Detail.BodyType, other.Detail.Note));
+        }
+
+        [Fact]
+        public async Task MessageThatFailsToBuild_IsNotPublished()
+        {
+            await Fx.Channel.RabbitContact("3016", "1001", "6016", "Tanpa alias", Fx.Channel.Account, "Buyer", "", "text");
+            await Fx.Channel.RabbitAccount("1001", "3016", "6116|bukan-angka", "Teks", Fx.Channel.Account, "9", "text", 5, false);
+            await Fx.Channel.RabbitContact("3016", "1001", "6216|1", "Dengan alias", Fx.Channel.Account, "Buyer", "", "text");
+            Fx.Inbox(m => m.CvrId == "6216");
+            // The contact message fails before any of its own fields is set.
+            Assert.Equal(0, Fx.InboxCount(m => m.Cmd == null || m.CvrId == "6116"));
+            Assert.Contains("RabbitContact step 6", Fx.Logged());
+            Assert.Contains("RabbitAccount step 9", Fx.Logged());
         }
 
         [Fact]
