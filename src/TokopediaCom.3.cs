@@ -79,15 +79,15 @@ namespace ChatTokopediaCom
 					{
 						IsSendAble = true;
 					}
-					else
+					else if (long.TryParse(msg.ToId, out long idTujuan))
 					{
-						// ToId must parse as a long, or FormatException ends the whole pass. The
-						// id is tried first in the first lookup position, then in the second. The
-						// failure text treats them as a user id and a shop id.
-						var cvrId = await GetConversationIdAsync(long.Parse(msg.ToId), 0);
+						// The id is tried first in the first lookup position, then in the second.
+						// The failure text treats them as a user id and a shop id; a ToId that is
+						// not a number is reported with the same text.
+						var cvrId = await GetConversationIdAsync(idTujuan, 0);
 						if (cvrId == null)
 						{
-							cvrId = await GetConversationIdAsync(0, long.Parse(msg.ToId));
+							cvrId = await GetConversationIdAsync(0, idTujuan);
 						}
 						if (cvrId != null)
 						{
@@ -176,7 +176,7 @@ namespace ChatTokopediaCom
 													// title\nsubtitle\nimageUrl\n". Items after the
 													// first are preceded by an extra newline, so a blank
 													// line separates them.
-													DetailCarouselStr = "- " + item.title.ToString() + "\n" + item.subtitle.ToString() + "\n" + item.imageUrl.ToString() + "\n";
+													DetailCarouselStr = "- " + item.title.ToString() + "\n" + item.subtitle?.ToString() + "\n" + item.imageUrl?.ToString() + "\n";
 													CarouselStr += CarouselStr == "" ? DetailCarouselStr : "\n" + DetailCarouselStr;
 												}
 												if (CarouselStr != "") {
@@ -207,12 +207,11 @@ namespace ChatTokopediaCom
 												foreach (var item in resBot.payload.options) {
 													// Each option is shown as its label, then an
 													// indented line telling the buyer to type its value.
-													// Payload text is also read without a null check.
 													DetailChoiceStr = ("- " + item.label.ToString() + "\n" + string.Format("    ketik \"{0}\"", item.value.ToString()));
 													ChoiceStr += ChoiceStr == "" ? DetailChoiceStr : "\n" + DetailChoiceStr;
 												}
 												if (ChoiceStr != "") {
-													SendMessageText(long.Parse(objKontak.Id), akunBot.BotName + ": " + resBot.payload.text.ToString() + "\n" + ChoiceStr, 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1" ? true : false);
+													SendMessageText(long.Parse(objKontak.Id), akunBot.BotName + ": " + resBot.payload.text?.ToString() + "\n" + ChoiceStr, 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1" ? true : false);
 												}
 											}
 											break; 
@@ -265,7 +264,7 @@ namespace ChatTokopediaCom
 			{
 				// Step records how far the pass got before the exception, for locating the failure
 				// in the logs.
-				Console.WriteLine("OnTimerSendMessage step " + Step.ToString() + " : " + ex.Message, "Error");
+				Console.WriteLine("OnTimerSendMessage step " + Step.ToString() + " : " + ex.Message);
 				Logger.Error("OnTimerSendMessage step " + Step.ToString() + " : " + ex.Message);
 			}
 			finally

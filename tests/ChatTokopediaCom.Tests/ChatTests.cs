@@ -149,8 +149,11 @@ namespace ChatTokopediaCom.Tests
         }
 
         [Fact]
-        public void BotAnswers_AreSentWithTheBotName()
+        public async Task BotAnswers_AreSentWithTheBotName()
         {
+            // A body that fails to parse, with a brace in the parser's message, is logged.
+            ChatM.MsgQueues.Add(new RabbitMsg { Source = "BotpressCloud", ToId = "6090", Data = new Campaign { ChannelId = 1505, Body = "{\"type\":{}}" }, Detail = new CampaignResult { ProcessBy = 1 } });
+            await Fx.Channel.OnTimerAntrian(null, EventArgs.Empty);
             Fx.Queue("BotpressCloud", null, "6091", "{\"type\":\"text\",\"payload\":{\"text\":\"Halo\"}}");
             Fx.Queue("BotpressCloud", null, "6092", "{\"type\":\"image\",\"payload\":{\"imageUrl\":\"http://img.example/b.png\"}}");
             Fx.Queue("BotpressCloud", null, "6093", "{\"type\":\"carousel\",\"payload\":{\"items\":[{\"title\":\"A\",\"subtitle\":\"a\",\"imageUrl\":\"1.png\"},{\"title\":\"B\",\"subtitle\":\"b\",\"imageUrl\":\"2.png\"}]}}");
@@ -163,6 +166,7 @@ namespace ChatTokopediaCom.Tests
             Assert.Equal("Bot: \n- A\na\n1.png\n\n- B\nb\n2.png\n", Sent(6093, "message"));
             Assert.Equal("Bot: Pilih\n- Ya\n    ketik \"1\"\n- Tidak\n    ketik \"2\"", Sent(6094, "message"));
             Assert.Equal("Bot: https://maps.google.com/maps?q=1.5,2.5&z=20", Sent(6095, "message"));
+            Assert.Contains("OnTimerSendMessage step 8 : Unexpected character encountered while parsing value: {", Fx.Logged());
         }
 
         [Fact]
