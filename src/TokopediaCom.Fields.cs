@@ -26,7 +26,8 @@ namespace ChatTokopediaCom
 
         public Account Account;
         /// <summary>
-        /// Same channel id as the 1505 written into every queued Campaign.
+        /// This channel's id: OnTimerAntrian takes the queued messages for it, and every Campaign
+        /// published to the inbox carries it.
         /// </summary>
         public int ToolId = 1505;
         public static TokopediaSession Session = new TokopediaSession();

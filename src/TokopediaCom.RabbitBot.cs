@@ -54,7 +54,7 @@ namespace ChatTokopediaCom
                     Data.Status = 0;
                     Data.Start = DateTime.Now.ToUniversalTime();
                     Data.End = DateTime.Now.ToUniversalTime();
-                    Data.ChannelId = 1505;
+                    Data.ChannelId = ToolId;
                     Data.ChannelNm = "Tokopedia.com";
                     Data.AccountIds = "0";
                     Data.ListIds = "0";
@@ -201,7 +201,7 @@ namespace ChatTokopediaCom
                     Data.Status = 0;
                     Data.Start = DateTime.Now.ToUniversalTime();
                     Data.End = DateTime.Now.ToUniversalTime();
-                    Data.ChannelId = 1505;
+                    Data.ChannelId = ToolId;
                     Data.ChannelNm = "Tokopedia.com";
                     Data.AccountIds = "0";
                     Data.ListIds = "0";
@@ -333,7 +333,7 @@ namespace ChatTokopediaCom
                     Data.Status = 0;
                     Data.Start = DateTime.Now.ToUniversalTime();
                     Data.End = DateTime.Now.ToUniversalTime();
-                    Data.ChannelId = 1505;
+                    Data.ChannelId = ToolId;
                     // The channel name carries the sender's display name here rather than the
                     // fixed "Tokopedia.com".
                     Data.ChannelNm = from_user_name;
@@ -484,7 +484,7 @@ namespace ChatTokopediaCom
                     Data.Status = 0;
                     Data.Start = DateTime.Now.ToUniversalTime();
                     Data.End = DateTime.Now.ToUniversalTime();
-                    Data.ChannelId = 1505;
+                    Data.ChannelId = ToolId;
                     Data.ChannelNm = "Tokopedia.com";
                     Data.AccountIds = "0";
                     Data.ListIds = "0";
