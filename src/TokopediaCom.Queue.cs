@@ -42,12 +42,10 @@ namespace ChatTokopediaCom
 		public async System.Threading.Tasks.Task OnTimerAntrian(object sender, EventArgs e)
 		{
 			int Step = 0;
-			RabbitMsg backupMsg;
 			try
 			{
 				Step = 1;
 				TimerAntrian.Stop();
-				List<RabbitMsg> LstDihapus = new List<RabbitMsg>();
 				Step = 2;
 				// Takes a snapshot with ToList before the loop, because each message is removed
 				// from MsgQueues inside the loop. Iterating the live queue while removing from it
@@ -55,8 +53,6 @@ namespace ChatTokopediaCom
 				List<RabbitMsg> Msgs = ChatM.MsgQueues.Where(x => x != null).Where(x => x.Data.ChannelId == ToolId && x.Detail.ProcessBy == Account.Id).ToList();
 				foreach (RabbitMsg msg in Msgs)
 				{
-					backupMsg = msg;
-					RabbitMsg objMsg = msg;
 					// The message is taken out of the queue before it is sent. If a later step
 					// throws, the message is not requeued and the rest of the batch is skipped
 					// until the next tick.
@@ -64,7 +60,6 @@ namespace ChatTokopediaCom
 					Step = 3;
 					var campaign = msg.Data;
 					var campaignResult = msg.Detail;
-					var contact = msg.Contact;
 					Step = 5;
 					// For BotpressCloud, ToId already holds the conversation id, so it is copied
 					// into CvrId and the lookup below is skipped.
@@ -124,8 +119,8 @@ namespace ChatTokopediaCom
 							// the buyer id, the campaign id and the result id.
 							Outbox.AddMessage(Kontak, Messages, LstFiles, false, long.Parse(msg.ToId), campaign.Id, campaignResult.Id, campaignResult.ProcessBy);
 						}
-						else if (objMsg.Source == "BotpressCloud") { 
-							var resBot = Newtonsoft.Json.JsonConvert.DeserializeObject<ChatM.BotCloudWebhook> (objMsg.Data.Body);
+						else if (msg.Source == "BotpressCloud") { 
+							var resBot = Newtonsoft.Json.JsonConvert.DeserializeObject<ChatM.BotCloudWebhook> (msg.Data.Body);
 							if (resBot != null) {
 								if (resBot.payload != null) {
 									// akunBot may be null if no account matches ProcessBy. The
@@ -135,7 +130,7 @@ namespace ChatTokopediaCom
 									switch (resBot.type) {
 										case "text":
 											if (resBot.payload.text != null) {
-												SendMessageText(long.Parse (objKontak.Id), akunBot.BotName + ": " + resBot.payload.text.ToString (), 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1" ? true : false);
+												SendMessageText(long.Parse (objKontak.Id), akunBot.BotName + ": " + resBot.payload.text.ToString (), 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1");
 											}
 											break;
 										case "image":
@@ -145,26 +140,20 @@ namespace ChatTokopediaCom
 											break;
 										case "audio":
 											if (resBot.payload.audioUrl != null) {
-												string audio = resBot.payload.audioUrl.ToString ();
-												string[] mimetype = audio.Split ('.');
-												string tipe = mimetype [mimetype.Length - 1];
 												// Audio, video and file payloads are sent as a text
 												// link prefixed by the bot name, not as an upload.
-												SendMessageText (long.Parse (objKontak.Id), akunBot.BotName + ": Audio \n" + resBot.payload.audioUrl.ToString (), 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1" ? true : false);
+												SendMessageText (long.Parse (objKontak.Id), akunBot.BotName + ": Audio \n" + resBot.payload.audioUrl.ToString (), 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1");
 											}
 											break;
 										case "video":
 											if (resBot.payload.videoUrl != null) {
-												SendMessageText(long.Parse(objKontak.Id), akunBot.BotName + ": Video \n" + resBot.payload.videoUrl.ToString(), 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1" ? true : false);
+												SendMessageText(long.Parse(objKontak.Id), akunBot.BotName + ": Video \n" + resBot.payload.videoUrl.ToString(), 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1");
 											}
 											break;
 										case "file":
 											if (resBot.payload.fileUrl != null && resBot.payload.title != null)
 											{
-												string title = resBot.payload.title.ToString();
-												string[] mimetype = title.Split ('.');
-												string tipe = mimetype[mimetype.Length - 1];
-												SendMessageText(long.Parse(objKontak.Id), akunBot.BotName + ": File \n" + resBot.payload.fileUrl.ToString(), 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1" ? true : false);
+												SendMessageText(long.Parse(objKontak.Id), akunBot.BotName + ": File \n" + resBot.payload.fileUrl.ToString(), 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1");
 											}
 											break;
 										case "carousel":
@@ -180,7 +169,7 @@ namespace ChatTokopediaCom
 													CarouselStr += CarouselStr == "" ? DetailCarouselStr : "\n" + DetailCarouselStr;
 												}
 												if (CarouselStr != "") {
-													SendMessageText(long.Parse(objKontak.Id), akunBot.BotName + ": " + "\n" + CarouselStr, 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1" ? true : false);
+													SendMessageText(long.Parse(objKontak.Id), akunBot.BotName + ": " + "\n" + CarouselStr, 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1");
 												}
 											}
 											break;
@@ -195,9 +184,9 @@ namespace ChatTokopediaCom
 												// 1.5 and 2.5 give q=1.5,2.5.
 												string geoLink = "https://maps.google.com/maps?q={0},{1}&z=20";
 												string latitude = resBot.payload.latitude.ToString();
-												string longtude = resBot.payload.longitude.ToString();
-												string loc = String.Format(geoLink, latitude, longtude);
-												SendMessageText(long.Parse(objKontak.Id), akunBot.BotName + ": " + loc, 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1" ? true : false);
+												string longitude = resBot.payload.longitude.ToString();
+												string loc = String.Format(geoLink, latitude, longitude);
+												SendMessageText(long.Parse(objKontak.Id), akunBot.BotName + ": " + loc, 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1");
 											}
 											break;
 										case "choice":
@@ -211,7 +200,7 @@ namespace ChatTokopediaCom
 													ChoiceStr += ChoiceStr == "" ? DetailChoiceStr : "\n" + DetailChoiceStr;
 												}
 												if (ChoiceStr != "") {
-													SendMessageText(long.Parse(objKontak.Id), akunBot.BotName + ": " + resBot.payload.text?.ToString() + "\n" + ChoiceStr, 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1" ? true : false);
+													SendMessageText(long.Parse(objKontak.Id), akunBot.BotName + ": " + resBot.payload.text?.ToString() + "\n" + ChoiceStr, 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1");
 												}
 											}
 											break; 
@@ -229,7 +218,7 @@ namespace ChatTokopediaCom
 							// already empty. It does not run when the body is null.
 							if (campaignResult.Body != "")
 							{
-								SendMessageText(long.Parse (objKontak.Id), campaignResult.Body, campaign.Id, campaignResult.Id, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, campaign.Id, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1" ? true : false);
+								SendMessageText(long.Parse (objKontak.Id), campaignResult.Body, campaign.Id, campaignResult.Id, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, campaign.Id, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1");
 								campaignResult.Body = "";
 							}
 							if(LstFiles.Count() > 0 && campaignResult.Body==""){
