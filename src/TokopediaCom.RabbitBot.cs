@@ -37,7 +37,7 @@ namespace ChatTokopediaCom
 
                 #region Message antrian	
                 Step = 5;
-                var lstQueue = new RabbitMsg();
+                var rabbitMsg = new RabbitMsg();
                 var Data = new Campaign();
                 var Detail = new CampaignResult();
                 var Contact = new CampaignContact();
@@ -124,20 +124,20 @@ namespace ChatTokopediaCom
 
 
                     Step = 9;
-                    lstQueue.Id = IdGenerator2.NextId();
-                    lstQueue.TenantId = ChatM.CurrentUser.TenantId;
-                    lstQueue.Secret = ChatM.CurrentUser.Secret;
-                    lstQueue.Cmd = "Contact";
-                    lstQueue.Source = "InboxCRM";
-                    lstQueue.SenderId = from;
-                    lstQueue.SenderName = null;
-                    lstQueue.ToId = to;
-                    lstQueue.CvrId = cvrId;
-                    lstQueue.ToName = "";
-                    lstQueue.Data = Data;
-                    lstQueue.Detail = Detail;
-                    lstQueue.Created = DateTime.Now.ToUniversalTime();
-                    lstQueue.Contact = Contact;
+                    rabbitMsg.Id = IdGenerator2.NextId();
+                    rabbitMsg.TenantId = ChatM.CurrentUser.TenantId;
+                    rabbitMsg.Secret = ChatM.CurrentUser.Secret;
+                    rabbitMsg.Cmd = "Contact";
+                    rabbitMsg.Source = "InboxCRM";
+                    rabbitMsg.SenderId = from;
+                    rabbitMsg.SenderName = null;
+                    rabbitMsg.ToId = to;
+                    rabbitMsg.CvrId = cvrId;
+                    rabbitMsg.ToName = "";
+                    rabbitMsg.Data = Data;
+                    rabbitMsg.Detail = Detail;
+                    rabbitMsg.Created = DateTime.Now.ToUniversalTime();
+                    rabbitMsg.Contact = Contact;
                 }
                 catch (Exception ex)
                 {
@@ -152,15 +152,14 @@ namespace ChatTokopediaCom
                 // switched on; this runs before the publish, so a bot failure skips publishing.
                 if (Bot != null && account.BotActive == 1)
                 {
-                    var type = Detail.BodyType;
-                    Inbox.AddMessage(cvrId, lstQueue.SenderName, !String.IsNullOrEmpty(Detail.Body) ? Detail.Body : Data.Body, "text");
+                    Inbox.AddMessage(cvrId, rabbitMsg.SenderName, !String.IsNullOrEmpty(Detail.Body) ? Detail.Body : Data.Body, "text");
                 }
                 #endregion
 
                 Step = 99;
                 // The whole RabbitMsg, including tenant secret, is serialized as JSON and sent
                 // through the default exchange, so the routing key is the queue name.
-                var fnlMsg = Newtonsoft.Json.JsonConvert.SerializeObject(lstQueue);
+                var fnlMsg = Newtonsoft.Json.JsonConvert.SerializeObject(rabbitMsg);
                 if (LolosTryCatch) ChatM._channel.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Encoding.UTF8.GetBytes(fnlMsg));
                 #endregion
             }
@@ -187,7 +186,7 @@ namespace ChatTokopediaCom
 
                 #region Message antrian		
                 Step = 5;
-                var lstQueue = new RabbitMsg();
+                var rabbitMsg = new RabbitMsg();
                 var Data = new Campaign();
                 var Detail = new CampaignResult();
                 var Contact = new CampaignContact();
@@ -270,19 +269,19 @@ namespace ChatTokopediaCom
 
 
                     Step = 9;
-                    lstQueue.Id = IdGenerator2.NextId();
-                    lstQueue.TenantId = ChatM.CurrentUser.TenantId;
-                    lstQueue.Secret = ChatM.CurrentUser.Secret;
-                    lstQueue.Cmd = "Account";
-                    lstQueue.Source = "Success";
-                    lstQueue.SenderName = null;
-                    lstQueue.ToId = null;
-                    lstQueue.CvrId = to;
-                    lstQueue.ToName = null;
-                    lstQueue.Data = Data;
-                    lstQueue.Detail = Detail;
-                    lstQueue.Contact = Contact;
-                    lstQueue.Created = DateTime.Now.ToUniversalTime();
+                    rabbitMsg.Id = IdGenerator2.NextId();
+                    rabbitMsg.TenantId = ChatM.CurrentUser.TenantId;
+                    rabbitMsg.Secret = ChatM.CurrentUser.Secret;
+                    rabbitMsg.Cmd = "Account";
+                    rabbitMsg.Source = "Success";
+                    rabbitMsg.SenderName = null;
+                    rabbitMsg.ToId = null;
+                    rabbitMsg.CvrId = to;
+                    rabbitMsg.ToName = null;
+                    rabbitMsg.Data = Data;
+                    rabbitMsg.Detail = Detail;
+                    rabbitMsg.Contact = Contact;
+                    rabbitMsg.Created = DateTime.Now.ToUniversalTime();
                 }
                 catch (Exception ex)
                 {
@@ -293,7 +292,7 @@ namespace ChatTokopediaCom
                 }
 
                 Step = 99;
-                var fnlMsg = Newtonsoft.Json.JsonConvert.SerializeObject(lstQueue);
+                var fnlMsg = Newtonsoft.Json.JsonConvert.SerializeObject(rabbitMsg);
                 if (LolosTryCatch) ChatM._channel.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Encoding.UTF8.GetBytes(fnlMsg));
                 #endregion
             }
@@ -318,7 +317,7 @@ namespace ChatTokopediaCom
 
                 #region Message antrian	
                 Step = 5;
-                var lstQueue = new RabbitMsg();
+                var rabbitMsg = new RabbitMsg();
                 var Data = new Campaign();
                 var Detail = new CampaignResult();
                 var Contact = new CampaignContact();
@@ -396,23 +395,23 @@ namespace ChatTokopediaCom
 
 
                     Step = 9;
-                    lstQueue.Id = IdGenerator2.NextId();
-                    lstQueue.TenantId = ChatM.CurrentUser.TenantId;
-                    lstQueue.Secret = ChatM.CurrentUser.Secret;
-                    lstQueue.Cmd = "Account";
-                    lstQueue.Source = "Success";
-                    lstQueue.SenderId = from;
-                    lstQueue.SenderName = "";
-                    lstQueue.ToId = to;
-                    lstQueue.CvrId = cvrId;
-                    lstQueue.ToName = null;
-                    lstQueue.Data = Data;
-                    lstQueue.Detail = Detail;
+                    rabbitMsg.Id = IdGenerator2.NextId();
+                    rabbitMsg.TenantId = ChatM.CurrentUser.TenantId;
+                    rabbitMsg.Secret = ChatM.CurrentUser.Secret;
+                    rabbitMsg.Cmd = "Account";
+                    rabbitMsg.Source = "Success";
+                    rabbitMsg.SenderId = from;
+                    rabbitMsg.SenderName = "";
+                    rabbitMsg.ToId = to;
+                    rabbitMsg.CvrId = cvrId;
+                    rabbitMsg.ToName = null;
+                    rabbitMsg.Data = Data;
+                    rabbitMsg.Detail = Detail;
                     // Created comes from the alias, e.g. 1700000000000000000 ns gives 2023-11-14
                     // 22:13:20 UTC; a non-numeric alias throws, is logged, and the message is not
                     // published.
-                    lstQueue.Created = NanosecondsToDateTime(Int64.Parse(idAlias));
-                    lstQueue.Contact = Contact;
+                    rabbitMsg.Created = NanosecondsToDateTime(Int64.Parse(idAlias));
+                    rabbitMsg.Contact = Contact;
                 }
                 catch (Exception ex)
                 {
@@ -421,7 +420,7 @@ namespace ChatTokopediaCom
                 }
 
                 Step = 99;
-                var fnlMsg = Newtonsoft.Json.JsonConvert.SerializeObject(lstQueue);
+                var fnlMsg = Newtonsoft.Json.JsonConvert.SerializeObject(rabbitMsg);
                 if (LolosTryCatch) ChatM._channel.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Encoding.UTF8.GetBytes(fnlMsg));
                 #endregion
             }
@@ -471,7 +470,7 @@ namespace ChatTokopediaCom
 
                 #region Message antrian		
                 Step = 5;
-                var lstQueue = new RabbitMsg();
+                var rabbitMsg = new RabbitMsg();
                 var Data = new Campaign();
                 var Detail = new CampaignResult();
                 var Contact = new CampaignContact();
@@ -531,33 +530,33 @@ namespace ChatTokopediaCom
 
 
                     Step = 9;
-                    lstQueue.Id = IdGenerator2.NextId();
-                    lstQueue.TenantId = ChatM.CurrentUser.TenantId;
-                    lstQueue.Secret = ChatM.CurrentUser.Secret;
-                    lstQueue.Cmd = "Account";
-                    lstQueue.Source = "Failed";
-                    lstQueue.SenderId = null;
-                    lstQueue.SenderName = "";
-                    lstQueue.ToId = to;
-                    lstQueue.CvrId = cvrId;
-                    lstQueue.ToName = null;
-                    lstQueue.Data = Data;
-                    lstQueue.Detail = Detail;
-                    lstQueue.Created = DateTime.Now.ToUniversalTime();
-                    lstQueue.Contact = Contact;
+                    rabbitMsg.Id = IdGenerator2.NextId();
+                    rabbitMsg.TenantId = ChatM.CurrentUser.TenantId;
+                    rabbitMsg.Secret = ChatM.CurrentUser.Secret;
+                    rabbitMsg.Cmd = "Account";
+                    rabbitMsg.Source = "Failed";
+                    rabbitMsg.SenderId = null;
+                    rabbitMsg.SenderName = "";
+                    rabbitMsg.ToId = to;
+                    rabbitMsg.CvrId = cvrId;
+                    rabbitMsg.ToName = null;
+                    rabbitMsg.Data = Data;
+                    rabbitMsg.Detail = Detail;
+                    rabbitMsg.Created = DateTime.Now.ToUniversalTime();
+                    rabbitMsg.Contact = Contact;
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error($"RabbitAccountFailed step {Step} : {ex.Message}", "Error");
+                    Logger.Error($"RabbitAccountFailed step {Step} : {ex.Message}");
                 }
                 Step = 99;
-                var fnlMsg = Newtonsoft.Json.JsonConvert.SerializeObject(lstQueue);
+                var fnlMsg = Newtonsoft.Json.JsonConvert.SerializeObject(rabbitMsg);
                 ChatM._channel.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, Encoding.UTF8.GetBytes(fnlMsg));
                 #endregion
             }
             catch (Exception ex)
             {
-                Logger.Error($"RabbitAccountFailed step {Step} : {ex.Message}", "Error");
+                Logger.Error($"RabbitAccountFailed step {Step} : {ex.Message}");
             }
         }
 
