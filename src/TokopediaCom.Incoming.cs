@@ -69,8 +69,6 @@ namespace ChatTokopediaCom
                         Produk produk = new Produk();
                         string tipe = "text";
 
-                        FileStream fs = null;
-                        string fs64 = "";
                         string mimetype = "";
                         string invoiceMsg = "";
 
@@ -98,7 +96,7 @@ namespace ChatTokopediaCom
                             // invoice_link on data, then invoice_link on attributes.
                             if (tipeGambar)
                             {
-                                image_url_secure = tipeGambar ? attributes.image_url_secure : attributes.image_url;
+                                image_url_secure = attributes.image_url_secure;
 
                                 const string chatHost = "chat.tokopedia.com";
                                 // The image is fetched only for an absolute http or https URL on
@@ -130,15 +128,12 @@ namespace ChatTokopediaCom
                                             // response returns only what was sent.
                                             Byte[] lnByte = reader.ReadBytes(10 * 1024 * 1024);
 
-                                            using (var memoryStream = new MemoryStream(lnByte))
-                                            {
-                                                string base64String = Convert.ToBase64String(memoryStream.ToArray());
+                                            string base64String = Convert.ToBase64String(lnByte);
 
-                                                var api = new ApiHelper();
-                                                // Convert Base64 to Files
-                                                image_url_secure = await api.Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", mimetype, base64String, "", true);
-                                                tipe = "gambar";
-                                            }
+                                            var api = new ApiHelper();
+                                            // Convert Base64 to Files
+                                            image_url_secure = await api.Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", mimetype, base64String, "", true);
+                                            tipe = "gambar";
                                         }
                                     }
                                 }
@@ -305,7 +300,6 @@ namespace ChatTokopediaCom
                         pesan = HttpUtility.HtmlDecode(pesan);
 
                         Step = 4;
-                        string YangDicari = $"{Sender}-{Receiver}-{msg_id}-{timestamp_unix}";
                         string pesanAda = null;
                         string toName = null;
 
