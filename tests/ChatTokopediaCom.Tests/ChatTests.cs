@@ -5,7 +5,7 @@ using Xunit;
 namespace ChatTokopediaCom.Tests
 {
     /// <summary>
-    /// The jobs of the connector, each through the program as Program.Run joins it. Every test keeps
+    /// What the connector does, each through the program as Program.Run starts it. Every test keeps
     /// to conversations of its own, so the order of the tests does not matter.
     /// </summary>
     public class ChatTests : IClassFixture<ChatFixture>
